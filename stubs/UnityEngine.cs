@@ -17,8 +17,7 @@ namespace UnityEngine
         {
             if (obj == null) return;
             obj.destroyed = true;
-            var go = obj as GameObject;
-            if (go != null)
+            if (obj is GameObject go)
             {
                 EngineLoop.objects.Remove(go);
                 foreach (var c in go.components.ToArray()) Destroy(c);
