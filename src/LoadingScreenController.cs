@@ -209,7 +209,7 @@ namespace CustomLoadingScreens
 
         int StartPositionMs(int lengthMs, int lastPositionMs)
         {
-            return 0;
+            return lastPositionMs;
         }
 
         void OnApplicationQuit()

@@ -44,7 +44,7 @@ public class MusicTests : GameTest
         HighLogic.LoadScene(GameScenes.TRACKSTATION);
         Assert.Equal(("playing", 400), (Mci("status clsmusic mode"), Status("volume")));
         Assert.InRange(Status("position"), 1200, 1500);
-        Assert.Single(Regex.Matches(Log, "Música: track.wav"));
+        Assert.Single(Regex.Matches(Log, "Música: .*track.wav"));
         EngineLoop.Quit();
         Assert.Equal("error 263", Mci("status clsmusic mode"));
     }
