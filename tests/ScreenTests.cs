@@ -70,6 +70,7 @@ public class ScreenTests : GameTest
         HighLogic.LoadScene(to);
         Run(0.5f);
         Assert.Empty(GUI.Drawn);
+        Assert.DoesNotContain("Mostrando pantalla", Log);
     }
 
     [Fact]
@@ -105,9 +106,9 @@ public class ScreenTests : GameTest
     }
 
     [Fact]
-    public void SafetyTimeoutReleasesAfterMinDisplayTimeAndZeroFadeHidesAtOnce()
+    public void SafetyTimeoutReleasesAfterMinDisplayTimeAndNegativeFadeHidesAtOnce()
     {
-        Write("settings.cfg", "safetyTimeout = 5\nminDisplayTime = 2\nfadeOutTime = 0");
+        Write("settings.cfg", "safetyTimeout = 5\nminDisplayTime = 2\nfadeOutTime = -1");
         Image("Screens/wide.png");
         Start();
         HighLogic.LoadScene(GameScenes.FLIGHT);
