@@ -168,7 +168,9 @@ namespace CustomLoadingScreens
 
         void StartMusic()
         {
-            if (!playMusic || musicPlaying) return;
+            if (!playMusic) return;
+            // Si la pantalla anterior aún se desvanecía, la música sigue sonando: vuelve a volumen completo.
+            if (musicPlaying) { SetMusicVolume(1f); return; }
             if (!OpenMusic()) return;
 
             // The start is clamped to [0, length − 1000 ms]. A track shorter than a second, or one

@@ -66,6 +66,17 @@ public class MusicTests : GameTest
         Assert.InRange(Status("position"), 2000, 2200);
     }
 
+    [Fact]
+    public void ALoadDuringTheFadeBringsTheMusicBackToFullVolume()
+    {
+        ShowEditorWithMusic();
+        HighLogic.CompleteLoad();
+        Run(1.3f);
+        Assert.InRange(Status("volume"), 1, 599);
+        HighLogic.LoadScene(GameScenes.TRACKSTATION);
+        Assert.Equal(("playing", 600), (Mci("status clsmusic mode"), Status("volume")));
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
