@@ -691,9 +691,9 @@ namespace CustomLoadingScreens
                     // length fixed so the right-aligned caption doesn't jitter.
                     int dots = (int)(Time.realtimeSinceStartup * 2f) % 4;
                     string t = loadingText + new string('.', dots).PadRight(3);
-                    var area2 = new Rect(0, 0, Screen.width - margin, Screen.height - margin);
-                    GUI.Label(new Rect(area2.x + 2f, area2.y + 2f, area2.width, area2.height), t, shadowStyle);
-                    GUI.Label(area2, t, textStyle);
+                    var textArea = new Rect(0, 0, Screen.width - margin, Screen.height - margin);
+                    GUI.Label(new Rect(textArea.x + 2f, textArea.y + 2f, textArea.width, textArea.height), t, shadowStyle);
+                    GUI.Label(textArea, t, textStyle);
                 }
             }
 
