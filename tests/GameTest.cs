@@ -30,17 +30,19 @@ public abstract class GameTest : IDisposable
     protected string Data => Path.Combine(root, "GameData/CustomLoadingScreens/PluginData");
     protected string Log => log.ToString();
 
-    protected void Write(string file, string text)
+    // La ruta del archivo en PluginData, con su carpeta ya creada.
+    protected string DataFile(string file)
     {
         string path = Path.Combine(Data, file);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
-        File.WriteAllText(path, text);
+        return path;
     }
+
+    protected void Write(string file, string text) { File.WriteAllText(DataFile(file), text); }
 
     protected void Image(string file, string source = "wide.png")
     {
-        Write(file, "");
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "data", source), Path.Combine(Data, file), true);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "data", source), DataFile(file));
     }
 
     /// <summary>Arranque del juego: crea los addons y queda en la escena dada.</summary>

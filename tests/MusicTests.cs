@@ -8,8 +8,7 @@ public class MusicTests : GameTest
     // Una pista WAV muda de 8 kHz, 8 bits, mono.
     void Wav(string file, int seconds)
     {
-        Write(file, "");
-        using var w = new BinaryWriter(File.Create(Path.Combine(Data, file)));
+        using var w = new BinaryWriter(File.Create(DataFile(file)));
         int size = 8000 * seconds;
         w.Write("RIFF"u8); w.Write(36 + size); w.Write("WAVEfmt "u8); w.Write(16);
         w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8);
